@@ -1,6 +1,5 @@
 using TelsaLio;
 using TelsaLio.container.MMX;
-using TelsaLio.container.MMX.protocol.devicecommands;
 using FENNEDOR.protocol;
 using FENLAFEN.Win32;
 using System;

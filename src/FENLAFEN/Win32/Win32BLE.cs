@@ -20,14 +20,14 @@ namespace FENLAFEN.Win32
         /// the status code returned.
         /// </summary>
         [DllImport("bluetoothapis.dll" , EntryPoint = "BluetoothGATTGetServices", SetLastError = true)]
-        public static extern UInt32 BluetoothGATTGetServices(SafeHandle lpDevice, UInt16 nServicesBufferCount, IntPtr lpServicesBuffer, ref UInt16 nServicesBufferActual, UInt32 nFlags);
+        public static extern UInt32 BluetoothGATTGetServices(SafeHandle lpDevice, UInt16 nServicesBufferCount, IntPtr lpServicesBuffer, out UInt16 nServicesBufferActual, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetServices", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetServices(SafeHandle lpDevice, UInt16 nServicesBufferCount, ref BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, UInt32 nFlags);
 
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetCharacteristics", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetCharacteristics(SafeHandle lpDevice, IntPtr oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetCharacteristics", SetLastError = true)]
-        public static extern UInt32 BluetoothGATTGetCharacteristics(SafeHandle lpDevice, [MarshalAs(UnmanagedType.Struct)]ref BthLeGattService oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, UInt32 nFlags);
+        public static extern UInt32 BluetoothGATTGetCharacteristics(SafeHandle lpDevice, [MarshalAs(UnmanagedType.Struct)]ref BthLeGattService oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, out UInt16 nCharacteristicsBufferActual, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetCharacteristics", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetCharacteristics(SafeHandle lpDevice, [MarshalAs(UnmanagedType.Struct)]ref BthLeGattService oService, UInt16 nCharacteristicsBufferCount, [MarshalAs(UnmanagedType.Struct)] ref BthLeGattCharacteristic lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, UInt32 nFlags);
 
@@ -444,6 +444,8 @@ namespace FENLAFEN.Win32
             public UInt32 NumCharacteristics;
             public BthLeGattCharacteristic Characteristics;
         }
+
+        public const UInt32 S_OK = 0x00000000;
 
         /// <summary>
         /// Bit flags meant to be combined. ConnectionAuthenticated (2) is the bit added as dwFlags

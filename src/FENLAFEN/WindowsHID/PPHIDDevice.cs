@@ -201,7 +201,7 @@ namespace FENLAFEN.WindowsHID
                         // whether or not opening the stream succeeded.
                         if (data != IntPtr.Zero)
                         {
-                            HidD_FreePreparsedData(ref data);
+                            HidD_FreePreparsedData(data);
                             data = IntPtr.Zero;
                         }
                     }

@@ -1,0 +1,10 @@
+namespace FENNEDOR
+{
+    public enum MMXConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}
