@@ -178,7 +178,7 @@ namespace FENLAFEN.Win32
 
             if (size > 0)
             {
-                Win32BLE.BthLeGattCharacteristicValue values = new Win32BLE.BthLeGattCharacteristicValue(512);
+                Win32BLE.BthLeGattCharacteristicValue values = new Win32BLE.BthLeGattCharacteristicValue(512u);
 
                 result = Win32BLE.BluetoothGATTGetCharacteristicValue(serviceHandle,
                                                                       ref _characteristic,

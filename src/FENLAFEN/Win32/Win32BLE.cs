@@ -72,7 +72,7 @@ namespace FENLAFEN.Win32
         public static BthLeGattCharacteristicValue MarshalIntPtrToCharacteristicValue(IntPtr lpCharacteristicValue)
         {
 
-            BthLeGattCharacteristicValue CharacteristicValue = new BthLeGattCharacteristicValue(512);
+            BthLeGattCharacteristicValue CharacteristicValue = new BthLeGattCharacteristicValue(512u);
             CharacteristicValue.DataSize = 0;
             if (lpCharacteristicValue != IntPtr.Zero)
             {
