@@ -19,17 +19,12 @@ namespace FENLAFEN.WindowsHID
 
         public enum CreationDisposition : uint
         {
-            CreateNew = 1,
-            CreateAlways = 2,
-            OpenExisting = 3,
-            OpenAlways = 4,
-            TruncateExisting = 5
+            OpenExisting = 3
         }
 
         [Flags]
         public enum EAttributes : uint
         {
-            Normal = 0x00000080,
             Overlapped = 0x40000000
         }
 
@@ -43,9 +38,7 @@ namespace FENLAFEN.WindowsHID
         [Flags]
         public enum ShareMode : uint
         {
-            None = 0,
-            Read = 0x00000001,
-            Write = 0x00000002
+            None = 0
         }
         #endregion
 
