@@ -68,8 +68,7 @@ static const GUID DEVPKEY_DEVICE = {0x4340a6c5, 0x93fa, 0x4706, {0x97, 0x2c, 0x7
 /* GATT attribute handles of an MMX device */
 enum { SERVICE_ATTR = 0x10, WRITE_ATTR = 0x11, WRITE_VALUE = 0x12, NOTIFY_ATTR = 0x13, NOTIFY_VALUE = 0x14, CCC_ATTR = 0x15 };
 
-/* Win32BLE.cs layouts, byte for byte */
-#pragma pack(push, 1)
+/* The Windows layouts, natural alignment, byte for byte as Win32BLE.cs declares them */
 typedef struct { int32_t IsShortUuid; union { uint16_t ShortUuid; GUID LongUuid; } u; } BTH_LE_UUID;
 typedef struct { BTH_LE_UUID ServiceUuid; uint32_t AttributeHandle; } BTH_LE_GATT_SERVICE;
 typedef struct {
@@ -81,7 +80,6 @@ typedef struct {
 typedef struct { uint16_t ServiceHandle, CharacteristicHandle; int32_t DescriptorType; BTH_LE_UUID DescriptorUuid; uint16_t AttributeHandle; } BTH_LE_GATT_DESCRIPTOR;
 typedef struct { uint32_t DataSize; uint8_t Data[]; } BTH_LE_GATT_CHARACTERISTIC_VALUE;
 typedef struct { uint32_t NumCharacteristics; BTH_LE_GATT_CHARACTERISTIC Characteristics[1]; } BLUETOOTH_GATT_VALUE_CHANGED_EVENT_REGISTRATION;
-#pragma pack(pop)
 typedef struct { uint16_t ChangedAttributeHandle; size_t CharacteristicValueDataSize; BTH_LE_GATT_CHARACTERISTIC_VALUE *CharacteristicValue; } BLUETOOTH_GATT_VALUE_CHANGED_EVENT;
 typedef void (*GATT_CALLBACK)(int eventType, void *eventOutParameter, void *context);
 

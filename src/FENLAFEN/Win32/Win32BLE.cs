@@ -22,7 +22,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll" , EntryPoint = "BluetoothGATTGetServices", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetServices(SafeHandle lpDevice, UInt16 nServicesBufferCount, IntPtr lpServicesBuffer, out UInt16 nServicesBufferActual, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetServices", SetLastError = true)]
-        public static extern UInt32 BluetoothGATTGetServices(SafeHandle lpDevice, UInt16 nServicesBufferCount, ref BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, UInt32 nFlags);
+        public static extern UInt32 BluetoothGATTGetServices(SafeHandle lpDevice, UInt16 nServicesBufferCount, [In, Out] BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, UInt32 nFlags);
 
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetCharacteristics", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetCharacteristics(SafeHandle lpDevice, IntPtr oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, UInt32 nFlags);
@@ -34,9 +34,9 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetDescriptors", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetDescriptors(SafeHandle lpDevice, IntPtr oCharacteristic, UInt16 nDescriptorsBufferCount, IntPtr lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetDescriptors", SetLastError = true)]
-        public static extern UInt32 BluetoothGATTGetDescriptors(SafeHandle lpDevice,[MarshalAs(UnmanagedType.Struct)] BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, IntPtr lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, UInt32 nFlags);
+        public static extern UInt32 BluetoothGATTGetDescriptors(SafeHandle lpDevice,[MarshalAs(UnmanagedType.Struct)] ref BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, IntPtr lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetDescriptors", SetLastError = true)]
-        public static extern UInt32 BluetoothGATTGetDescriptors(SafeHandle lpDevice, [MarshalAs(UnmanagedType.Struct)]BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, [MarshalAs(UnmanagedType.Struct)]ref BthLeGattDescriptor lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, UInt32 nFlags);
+        public static extern UInt32 BluetoothGATTGetDescriptors(SafeHandle lpDevice, [MarshalAs(UnmanagedType.Struct)]ref BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, [MarshalAs(UnmanagedType.Struct)]ref BthLeGattDescriptor lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, UInt32 nFlags);
                         
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTGetCharacteristicValue", SetLastError = true)]
         public static extern UInt32 BluetoothGATTGetCharacteristicValue(SafeHandle lpDevice, IntPtr oCharacteristic, UInt32 nCharacteristicValueDataSize, IntPtr oCharacteristicValue, ref UInt16 nCharacteristicValueSizeRequired, UInt32 nFlags);
@@ -56,7 +56,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll" , EntryPoint = "BluetoothGATTRegisterEvent", SetLastError = true)]
         public static extern UInt32 BluetoothGATTRegisterEvent(SafeHandle lpService, BthLeGattEventType nEventType, IntPtr lpEventParameterIn, IntPtr lpCallback, IntPtr lpCallbackContext, ref IntPtr lpEventHandle, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTRegisterEvent", SetLastError = true)]
-        public static extern UInt32 BluetoothGATTRegisterEvent(SafeHandle lpService, BthLeGattEventType nEventType, IntPtr lpEventParameterIn, [MarshalAs(UnmanagedType.FunctionPtr)] ref BthLeGattEventCallback lpCallback, IntPtr lpCallbackContext, ref IntPtr lpEventHandle, UInt32 nFlags);
+        public static extern UInt32 BluetoothGATTRegisterEvent(SafeHandle lpService, BthLeGattEventType nEventType, IntPtr lpEventParameterIn, [MarshalAs(UnmanagedType.FunctionPtr)] BthLeGattEventCallback lpCallback, IntPtr lpCallbackContext, ref IntPtr lpEventHandle, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTRegisterEvent", SetLastError = true)]
         public static extern UInt32 BluetoothGATTRegisterEvent(SafeHandle lpService, BthLeGattEventType nEventType, [MarshalAs(UnmanagedType.Struct)]ref BluetoothGattValueChangedEventRegistration oEventParameterIn, [MarshalAs(UnmanagedType.FunctionPtr)] BthLeGattEventCallback lpCallback, IntPtr lpCallbackContext, ref IntPtr lpEventHandle, UInt32 nFlags);
         [DllImport("bluetoothapis.dll", EntryPoint = "BluetoothGATTRegisterEvent", SetLastError = true)]
@@ -96,7 +96,7 @@ namespace FENLAFEN.Win32
         ///     Structure represents the common 128-bit UUID or the short 16-bit Bluetooth UUID.
         ///     For 16-bit UUIDs set IsShortUuid flag to true.
         /// </summary>
-        [StructLayout(LayoutKind.Explicit, Pack = 1)]
+        [StructLayout(LayoutKind.Explicit)]
         public struct BthLeUuid
         {
             /// <summary>
@@ -180,10 +180,11 @@ namespace FENLAFEN.Win32
         }
 
         /// <summary>
-        /// Pack = 1 makes this 1 + 1 + 20 + 1 + 20 = 43 bytes, the largest member of the descriptor
-        /// value union, which fixes the offsets of DataSize and Data there.
+        /// Natural alignment puts Unit at 4, Namespace at 24 and Description at 28, 48 bytes in all:
+        /// the largest member of the descriptor value union, which fixes the offsets of DataSize
+        /// and Data there.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct BthLeGattCharacteristicFormat
         {
             public byte Format;
@@ -200,7 +201,11 @@ namespace FENLAFEN.Win32
             public byte IsSubscribeToIndication;
         }
 
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        /// <summary>
+        /// Natural alignment, as natively: DescriptorUuid at 8, AttributeHandle at 28 and 32 bytes
+        /// in all, the step between descriptors in a buffer.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
         public struct BthLeGattDescriptor
         {
             /// <summary>
@@ -240,8 +245,8 @@ namespace FENLAFEN.Win32
 
         /// <summary>
         /// Native union layout: DescriptorType takes 4 bytes at 0 and DescriptorUuid 20 bytes at 4,
-        /// so the per-type union starts at 24. Its largest member, CharacteristicFormat, is 43
-        /// bytes, so DataSize sits at 24 + 43 = 67 and Data at 67 + 4 = 71. Changing any member's
+        /// so the per-type union starts at 24. Its largest member, CharacteristicFormat, is 48
+        /// bytes, so DataSize sits at 24 + 48 = 72 and Data at 72 + 4 = 76. Changing any member's
         /// size moves these offsets.
         /// </summary>
         [StructLayout(LayoutKind.Explicit)]
@@ -284,15 +289,17 @@ namespace FENLAFEN.Win32
             ///     Parameter used if DescriptorType = CharacteristicUserDescription or CustomDescriptor.
             ///     Else it will be ignored.
             /// </summary>
-            [FieldOffset(67)]
+            [FieldOffset(72)]
             public UInt32 DataSize;
 
             /// <summary>
             ///     Parameter used if DescriptorType = CharacteristicUserDescription or CustomDescriptor.
-            ///     Else it will be ignored.
+            ///     Else it will be ignored. The data bytes stand inline from here, as the native
+            ///     UCHAR Data[1]; this struct holds the first, and a longer value goes through the
+            ///     IntPtr overload in a buffer laid out the same.
             /// </summary>      
-            [FieldOffset(71)]
-            public IntPtr Data;
+            [FieldOffset(76)]
+            public byte Data;
         }
 
         /// <summary>
