@@ -136,5 +136,28 @@ namespace MMX.Tests
                 device.Close();
             }
         }
+
+        [Fact]
+        public void SubscribingAgainDeliversEachValueOnce()
+        {
+            var info = BLEDeviceInformation.FindDeviceWithService(MMXService).First(d => d.FriendlyName == "Reader A");
+            var device = new GenericBLEDevice(info);
+            Assert.True(device.Open());
+            try
+            {
+                var notified = new List<byte[]>();
+                var notify = device[MMXService][NotifyChar];
+                Assert.True(notify.Notify((s, data) => notified.Add(data)));
+                Assert.True(notify.Notify((s, data) => notified.Add(data)));
+
+                Assert.True(device[MMXService][WriteChar].Write("0304"));
+
+                Assert.Equal(new byte[] { 0x03, 0x04 }, Assert.Single(notified));
+            }
+            finally
+            {
+                device.Close();
+            }
+        }
     }
 }

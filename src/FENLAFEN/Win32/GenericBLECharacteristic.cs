@@ -66,6 +66,10 @@ namespace FENLAFEN.Win32
             };
             IntPtr hEvent = new IntPtr(0);
             UInt32 dwFlags = 0;
+            // An earlier registration is released first, so that its callback, whose delegate is
+            // replaced below, is never called again.
+            if (NotifyEvent != IntPtr.Zero) Win32BLE.BluetoothGATTUnregisterEvent(NotifyEvent, 0);
+            NotifyEvent = IntPtr.Zero;
             NotifyCallback = new Win32BLE.BthLeGattEventCallback(GattEventCallback);
             IntPtr function = Marshal.GetFunctionPointerForDelegate<Win32BLE.BthLeGattEventCallback>(NotifyCallback);
 
@@ -76,7 +80,7 @@ namespace FENLAFEN.Win32
                 return true;
             }
 
-            if (Marshal.GetLastWin32Error() > 0) return true;
+            if (Marshal.GetLastWin32Error() > 0) return false;
 
             return ret;
         }
@@ -130,7 +134,9 @@ namespace FENLAFEN.Win32
                         ret = true;
                     }
                 }
+                Marshal.FreeHGlobal(DescPtr);
             }
+            Marshal.FreeHGlobal(CharPtr);
             return ret;
         }
         public bool Notify(EventHandler<byte[]> handler)
@@ -186,13 +192,15 @@ namespace FENLAFEN.Win32
                                                                       values,
                                                                       ref size,
                                                                       Win32BLE.BluetoothGattFlagForceReadFromDevice);
+                if (result != Win32BLE.S_OK)
+                    return null;
                 // The buffer holds 512 bytes, so trimming to the DataSize reported by the read
                 // returns only the value's bytes.
                 return values.Data.Take((int)values.DataSize).ToArray(); 
             }
 
 
-            // Returns null, not an empty array, when the reported size is zero.
+            // Returns null, not an empty array, when the reported size is zero or the read fails.
             return null;
         }
         public bool Write(byte[] data)
