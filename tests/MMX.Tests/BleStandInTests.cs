@@ -159,5 +159,19 @@ namespace MMX.Tests
                 device.Close();
             }
         }
+
+        [Fact]
+        public void ClosingTwiceOrAfterAFailedOpenDoesNotThrow()
+        {
+            var info = BLEDeviceInformation.FindDeviceWithService(MMXService).First();
+            var device = new GenericBLEDevice(info);
+            Assert.True(device.Open());
+            Assert.True(device.Close());
+            Assert.True(device.Close());
+
+            var gone = new GenericBLEDevice(new BLEDeviceInformation { DevicePath = info.DevicePath + "-gone" });
+            Assert.False(gone.Open());
+            Assert.True(gone.Close());
+        }
     }
 }

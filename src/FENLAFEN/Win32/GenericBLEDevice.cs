@@ -2,6 +2,7 @@ using Microsoft.Win32.SafeHandles;
 using FENNEDOR;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace FENLAFEN.Win32
@@ -73,11 +74,12 @@ namespace FENLAFEN.Win32
                             }
                         }
                     }
+                    else serviceBufferCount = 0;
                     // Services are built only when the second call reported at least one. Each
                     // service opens its own handle and reads its characteristics.
                     if (serviceBufferCount > 0)
                     {
-                        foreach (var item in gattServiceBuffer)
+                        foreach (var item in gattServiceBuffer.Take(serviceBufferCount))
                         {
                             GenericBLEService service = new GenericBLEService(hDevice, _deviceInformation.InstanceId, item);
                             service.getCharacteristics();
@@ -123,20 +125,21 @@ namespace FENLAFEN.Win32
         public bool Close()
         {
             Debug.LogTrace("Close BLE Device - " + _deviceInformation.DevicePath);
-            foreach (var item in Services)
+            // Services is null until Open reaches GetGattService, and Handle is null after a Close.
+            foreach (var item in Services ?? new List<GenericBLEService>())
             {
                 item.Dispose();
             }
             // Cleared after disposing, so the indexer no longer finds closed services.
-            Services.Clear();
-            Handle.Close();
+            Services?.Clear();
+            Handle?.Close();
             Handle = null;
             return true;
         }
 
         public void Dispose()
         {
-            // Close assumes Handle is non-null, so it runs only while the handle is open.
+            // Close runs only while the handle is open.
             if (IsOpen)
             {
                 Close();
