@@ -69,12 +69,13 @@ namespace FENLAFEN.Win32
 
                 Win32Device.DeviceInterfaceData devInterfaceData = new Win32Device.DeviceInterfaceData();
                 devInterfaceData.Size = Marshal.SizeOf(devInterfaceData);
-                // Declared outside the loop, so when the instance ID query fails, the entry keeps
-                // the ID read for the previous device, or the empty string for the first.
+                // Reset for each device, so when the instance ID query fails, the entry gets the
+                // empty string rather than the ID read for the previous device.
                 string instanceIds = "";
 
                 while (Win32Device.SetupDiEnumDeviceInfo(deviceInfoList, (UInt32)(index), ref devInfo))
                 {
+                    instanceIds = "";
                     UInt32 requiredSize = 0;
 
                     int requestSize = 2048;

@@ -141,7 +141,7 @@ namespace FENLAFEN.Win32
 
             // Count-only call with no buffer. charBufferCount receives the number of
             // characteristics the service has.
-            Win32BLE.BluetoothGATTGetCharacteristics(serviceHandle, ref _service, 0, IntPtr.Zero, out charBufferCount, 0);
+            Win32BLE.BluetoothGATTGetCharacteristics(deviceHandle, ref _service, 0, IntPtr.Zero, out charBufferCount, 0);
             if (charBufferCount > 0)
             {
                 Win32BLE.BthLeGattCharacteristic[] gattCharBuffer = new Win32BLE.BthLeGattCharacteristic[charBufferCount];
