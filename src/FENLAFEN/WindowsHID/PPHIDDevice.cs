@@ -109,6 +109,8 @@ namespace FENLAFEN.WindowsHID
                     finally
                     {
                         m_fileStream = null;
+                        // The stream's SafeFileHandle owns m_hHandle and has closed it.
+                        m_hHandle = IntPtr.Zero;
                     }
                 }
                 try
@@ -327,7 +329,8 @@ namespace FENLAFEN.WindowsHID
           
             try
             {
-                byte[] buffer = new byte[m_inputReportLength * 64];
+                // Pinned, since the driver writes into it while a read is pending.
+                byte[] buffer = GC.AllocateArray<byte>(m_inputReportLength * 64, pinned: true);
                 overlapped.EventHandle = Win32.Win32Device.CreateEvent(IntPtr.Zero, false, false, null);
                 m_cancellationTokenSource = new CancellationTokenSource();
 
@@ -338,9 +341,10 @@ namespace FENLAFEN.WindowsHID
                     int done = 0;
                     // Error 997 is ERROR_IO_PENDING: the read was queued and finishes
                     // asynchronously, so it is polled below with GetOverlappedResult without
-                    // waiting.
-                    if (!Win32.Win32Device.ReadFile(m_hHandle, buffer, buffer.Length, ref done, ref overlapped) && Marshal.GetLastWin32Error() == 997)
+                    // waiting. Any other error, as from an unplugged device, ends the loop.
+                    if (!Win32.Win32Device.ReadFile(m_hHandle, buffer, buffer.Length, ref done, ref overlapped))
                     {
+                        if (Marshal.GetLastWin32Error() != 997) break;
                         while(true)
                         {
                             if(Win32.Win32Device.GetOverlappedResult(m_hHandle, ref overlapped, out done, false) == true)
@@ -348,6 +352,9 @@ namespace FENLAFEN.WindowsHID
                                 FENNEDOR.Debug.LogDevice(string.Format("overlapped : {0} bytes", done));
                                 break;
                             }
+                            // Error 996 is ERROR_IO_INCOMPLETE. A read that failed is left, and the
+                            // next ReadFile tells whether the device is still there.
+                            if (Marshal.GetLastWin32Error() != 996) break;
                             // Polls every 20 ms so a cancellation is seen within about one
                             // interval; CancelIo then aborts the pending read on this handle.
                             Thread.Sleep(20);
