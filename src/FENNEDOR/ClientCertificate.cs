@@ -16,11 +16,11 @@ namespace FENNEDOR
                 certPass = password;
                 // Parsed separately only to get the hash used to pick the stored copies below; a
                 // bad password or bad data throws here and returns 1.
-                X509Certificate2 cert = new X509Certificate2(data, (String)password);
+                X509Certificate2 cert = new X509Certificate2(data, password);
                 X509Certificate2Collection col = new X509Certificate2Collection();
                 // PersistKeySet keeps the private key after this process ends, so it remains
                 // usable from the user's My store.
-                col.Import(data, (String)password,
+                col.Import(data, password,
                 X509KeyStorageFlags.Exportable 
                 | X509KeyStorageFlags.PersistKeySet
                 );

@@ -76,7 +76,7 @@ namespace FENNEDOR
                         // report 0.25, 0.5 and 0.75. Exceptions from the callback are swallowed so
                         // sending goes on.
                         if (ProgressUpdate != null)
-                            ProgressUpdate((float)(i + 1f) / ((float)(packets.Count + 1f)));
+                            ProgressUpdate((i + 1f) / (packets.Count + 1f));
                     }
                     catch { }
                 }

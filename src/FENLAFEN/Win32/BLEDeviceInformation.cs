@@ -117,7 +117,7 @@ namespace FENLAFEN.Win32
                                     (Win32Device.DIGCF.PRESENT | Win32Device.DIGCF.DEVICEINTERFACE));
                                 Win32Device.DevInfoData parentInfo = new Win32Device.DevInfoData();
                                 parentInfo.Size = (UInt32)Marshal.SizeOf(parentInfo);
-                                if(Win32Device.SetupDiEnumDeviceInfo(parentInfoList, (UInt32)(0), ref parentInfo))
+                                if(Win32Device.SetupDiEnumDeviceInfo(parentInfoList, 0, ref parentInfo))
                                 {
                                     device.FriendlyName = Win32DeviceHelper.GetDeviceRegistryProperty(parentInfoList, ref parentInfo, Win32Device.SPDRP_FRIENDLYNAME);
                                 }

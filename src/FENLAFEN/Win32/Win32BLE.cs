@@ -333,14 +333,14 @@ namespace FENLAFEN.Win32
                 get
                 {
                     byte[] _data = new byte[DataSize];
-                    Marshal.Copy((IntPtr)_ptr + 4, _data, 0, (int)DataSize);
+                    Marshal.Copy(_ptr + 4, _data, 0, (int)DataSize);
                     return _data;
                 }
                 set
                 {
                     // Copies value.Length bytes whatever DataSize says, so callers set DataSize
                     // separately, as the constructors do.
-                    Marshal.Copy(value, 0, (IntPtr)_ptr + 4, value.Length);
+                    Marshal.Copy(value, 0, _ptr + 4, value.Length);
                 }
             }
             #endregion
@@ -374,7 +374,7 @@ namespace FENLAFEN.Win32
             public BthLeGattCharacteristicValue(uint Size = 512)
             {
                 _ptr = Marshal.AllocHGlobal((int)Size + 4);
-                DataSize = (UInt32)Size;
+                DataSize = Size;
                 Data = new byte[Size];
             }
             /// <summary>
@@ -393,7 +393,7 @@ namespace FENLAFEN.Win32
                 Marshal.Copy(valueStructure + 4, data, 0, (int)Size);
 
                 _ptr = Marshal.AllocHGlobal((int)Size + 4);
-                DataSize = (UInt32)Size;
+                DataSize = Size;
                 Data = data;
             }
             /// <summary>
