@@ -126,8 +126,8 @@ namespace FENLAFEN.Win32
 
                     if (result2 != 0)
                     {
-                        // The retry adds flag value 2, BluetoothGattFlagConnectionAuthenticated.
-                        result2 = Win32BLE.BluetoothGATTSetDescriptorValue(serviceHandle, ref Descriptors[0], ref DescValue, dwFlags | 2);
+                        // The retry adds BluetoothGattFlagConnectionAuthenticated.
+                        result2 = Win32BLE.BluetoothGATTSetDescriptorValue(serviceHandle, ref Descriptors[0], ref DescValue, dwFlags | Win32BLE.BluetoothGattFlagConnectionAuthenticated);
                     }
                     if (result2 == 0)
                     {

@@ -455,8 +455,8 @@ namespace FENLAFEN.Win32
         public const UInt32 S_OK = 0x00000000;
 
         /// <summary>
-        /// Bit flags meant to be combined. ConnectionAuthenticated (2) is the bit added as dwFlags
-        /// | 2 when the descriptor write is retried.
+        /// Bit flags meant to be combined. ConnectionAuthenticated is the bit added when the
+        /// descriptor write is retried.
         /// </summary>
         public const UInt32 BluetoothGattFlagNone = 0x00000000;
         public const UInt32 BluetoothGattFlagConnectionEncrypted = 0x00000001;

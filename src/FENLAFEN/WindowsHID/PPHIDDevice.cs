@@ -146,13 +146,13 @@ namespace FENLAFEN.WindowsHID
         /// <returns><c>true</c> is successful, <c>false</c> if USB device not available</returns>
         internal bool Open(string strPath)
         {
-            // The share mode 1 | 2 lets other handles read and write the device while this one is
+            // Shared read and write access lets other handles use the device while this one is
             // open, and the handle is opened overlapped so the FileStream below can be created in
             // async mode.
             m_hHandle = Win32Device.CreateFile(
                strPath,
                MAXIMUM_ALLOWED,
-               1 | 2,
+               Win32Device.FILE_SHARE_READ | Win32Device.FILE_SHARE_WRITE,
                IntPtr.Zero,
                CreationDisposition.OpenExisting,
                EAttributes.Overlapped,
@@ -777,14 +777,12 @@ namespace FENLAFEN.WindowsHID
                     if (nIndex >= 0)
                     {
                         HIDDeviceInformation hidDeviceInfo = new HIDDeviceInformation();
-                        Win32Device.DevPropKey deviceFriendlyNameProperty = new Win32Device.DevPropKey();
-                        deviceFriendlyNameProperty.fmtid = new Guid(0x4340a6c5, 0x93fa, 0x4706, 0x97, 0x2c, 0x7b, 0x64, 0x80, 0x08, 0xa5, 0xa7);
-                        deviceFriendlyNameProperty.pid = 2;
+                        Win32Device.DevPropKey deviceNodeStatusProperty = Win32Device.DEVPKEY_Device_Node_Status;
                         UInt32 propertyType = 0;
                         byte[] propertyBuffer = new byte[16];
                         UInt32 nSize = 16;
 
-                        Win32Device.SetupDiGetDevicePropertyW(handle, ref devInfoData, ref deviceFriendlyNameProperty, ref propertyType,
+                        Win32Device.SetupDiGetDevicePropertyW(handle, ref devInfoData, ref deviceNodeStatusProperty, ref propertyType,
                                                  propertyBuffer, 16, ref nSize, 0);
 
                         hidDeviceInfo.DevicePath = strDevicePath;
