@@ -87,7 +87,7 @@ namespace FENLAFEN.Win32
         protected bool RegisterGattDescriptorEvent(bool RegisterEvent = true)
         {
             bool ret = false;
-            UInt16 descpro = 0;
+            UInt16 descCount = 0;
             IntPtr hDesc = new IntPtr(0);
             UInt32 dwFlags = 0;
             IntPtr CharPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic)));
@@ -95,14 +95,14 @@ namespace FENLAFEN.Win32
             Marshal.StructureToPtr(_characteristic, CharPtr, false);
 
             // This call passes a zero-length buffer only to learn the descriptor count, returned
-            // in descpro.
-            UInt32 result2 = Win32BLE.BluetoothGATTGetDescriptors(serviceHandle, CharPtr, 0, hDesc, ref descpro, dwFlags);
-            if (descpro > 0)
+            // in descCount.
+            UInt32 result = Win32BLE.BluetoothGATTGetDescriptors(serviceHandle, CharPtr, 0, hDesc, ref descCount, dwFlags);
+            if (descCount > 0)
             {
-                Win32BLE.BthLeGattDescriptor[] Descriptors = new Win32BLE.BthLeGattDescriptor[descpro];
-                IntPtr DescPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32BLE.BthLeGattDescriptor)) * descpro);
+                Win32BLE.BthLeGattDescriptor[] Descriptors = new Win32BLE.BthLeGattDescriptor[descCount];
+                IntPtr DescPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32BLE.BthLeGattDescriptor)) * descCount);
                 UInt16 descactual = 0;
-                result2 = Win32BLE.BluetoothGATTGetDescriptors(serviceHandle, CharPtr, descpro, DescPtr, ref descactual, dwFlags);
+                result = Win32BLE.BluetoothGATTGetDescriptors(serviceHandle, CharPtr, descCount, DescPtr, ref descactual, dwFlags);
                 if (descactual > 0)
                 {
                     Descriptors[0] = (Win32BLE.BthLeGattDescriptor)Marshal.PtrToStructure(DescPtr, typeof(Win32BLE.BthLeGattDescriptor));
@@ -122,14 +122,14 @@ namespace FENLAFEN.Win32
                     }
                     else return false;
 
-                    result2 = Win32BLE.BluetoothGATTSetDescriptorValue(serviceHandle, ref Descriptors[0], ref DescValue, dwFlags);
+                    result = Win32BLE.BluetoothGATTSetDescriptorValue(serviceHandle, ref Descriptors[0], ref DescValue, dwFlags);
 
-                    if (result2 != 0)
+                    if (result != 0)
                     {
                         // The retry adds BluetoothGattFlagConnectionAuthenticated.
-                        result2 = Win32BLE.BluetoothGATTSetDescriptorValue(serviceHandle, ref Descriptors[0], ref DescValue, dwFlags | Win32BLE.BluetoothGattFlagConnectionAuthenticated);
+                        result = Win32BLE.BluetoothGATTSetDescriptorValue(serviceHandle, ref Descriptors[0], ref DescValue, dwFlags | Win32BLE.BluetoothGattFlagConnectionAuthenticated);
                     }
-                    if (result2 == 0)
+                    if (result == 0)
                     {
                         ret = true;
                     }

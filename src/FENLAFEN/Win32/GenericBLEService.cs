@@ -76,10 +76,9 @@ namespace FENLAFEN.Win32
                     deviceIndex = 0;
                     Win32Device.DevPropKey key = Win32Device.DEVPKEY_Device_Parent_InstanceId;
 
-                    // This local shadows the field. The comparison below reaches the field through
-                    // this and ignores case.
-                    string instanceId = Win32DeviceHelper.GetDeviceProperty(deviceInfoList, ref devInfo, ref key);
-                    if (string.Compare(this.instanceId, instanceId, true) != 0)
+                    // The parent's instance ID is compared with this service's, ignoring case.
+                    string parentInstanceId = Win32DeviceHelper.GetDeviceProperty(deviceInfoList, ref devInfo, ref key);
+                    if (string.Compare(this.instanceId, parentInstanceId, true) != 0)
                     {
                         // index must advance before continue, or the same device would be read
                         // again forever.
@@ -157,8 +156,8 @@ namespace FENLAFEN.Win32
                         {
                             for (int i = 0; i < actual; i++)
                             {
-                                IntPtr pGattService = pGattCharBuffer + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic)) * i);
-                                gattCharBuffer[i] = (Win32BLE.BthLeGattCharacteristic)Marshal.PtrToStructure(pGattService, typeof(Win32BLE.BthLeGattCharacteristic));
+                                IntPtr pGattChar = pGattCharBuffer + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic)) * i);
+                                gattCharBuffer[i] = (Win32BLE.BthLeGattCharacteristic)Marshal.PtrToStructure(pGattChar, typeof(Win32BLE.BthLeGattCharacteristic));
                                 var chr = new GenericBLECharacteristic(serviceHandle, gattCharBuffer[i]);
                                 _Characteristics.Add(chr);
                             }

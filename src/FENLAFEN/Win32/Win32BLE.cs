@@ -77,13 +77,13 @@ namespace FENLAFEN.Win32
             if (lpCharacteristicValue != IntPtr.Zero)
             {
                 // Read Data Size
-                int DataSize1 = Marshal.ReadInt32(lpCharacteristicValue);
-                CharacteristicValue.DataSize = (uint)DataSize1;
+                int dataSize = Marshal.ReadInt32(lpCharacteristicValue);
+                CharacteristicValue.DataSize = (uint)dataSize;
                 if (CharacteristicValue.DataSize > 0)
                 {
                     // Data starts right after the 4-byte size field.
                     IntPtr pData = lpCharacteristicValue + Marshal.SizeOf(typeof(UInt32));
-                    CharacteristicValue.Data = new byte[DataSize1];
+                    CharacteristicValue.Data = new byte[dataSize];
                     Marshal.Copy(pData, CharacteristicValue.Data, 0, (int)CharacteristicValue.DataSize);
                 }
             }

@@ -268,11 +268,11 @@ namespace FENLAFEN.WindowsHID
                         int i = 0;
                         while (i < item.Value)
                         {
-                            byte[] m_arrInputReport = new byte[this.m_inputReportLength];
+                            byte[] data = new byte[this.m_inputReportLength];
                             // Assumes the byte count is a whole multiple of the report length; a
                             // partial last report would make Array.Copy read past the data read.
-                            Array.Copy(bufferList[item.Key], i, m_arrInputReport, 0, this.m_inputReportLength);
-                            HandleInputReportDataReceived(m_arrInputReport);
+                            Array.Copy(bufferList[item.Key], i, data, 0, this.m_inputReportLength);
+                            HandleInputReportDataReceived(data);
                             i += this.m_inputReportLength;
                         }
                     }
