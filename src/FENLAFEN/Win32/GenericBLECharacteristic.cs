@@ -58,7 +58,6 @@ namespace FENLAFEN.Win32
         }
         protected bool RegisterGattCallback()
         {
-            bool ret = false;
             Win32BLE.BluetoothGattValueChangedEventRegistration EventRegistration = new Win32BLE.BluetoothGattValueChangedEventRegistration()
             {
                 NumCharacteristics = 1,
@@ -80,15 +79,12 @@ namespace FENLAFEN.Win32
                 return true;
             }
 
-            if (Marshal.GetLastWin32Error() > 0) return false;
-
-            return ret;
+            return false;
         }
         protected bool RegisterGattDescriptorEvent(bool RegisterEvent = true)
         {
             bool ret = false;
             UInt16 descCount = 0;
-            IntPtr hDesc = new IntPtr(0);
             UInt32 dwFlags = 0;
             IntPtr CharPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic)));
 
@@ -96,7 +92,7 @@ namespace FENLAFEN.Win32
 
             // This call passes a zero-length buffer only to learn the descriptor count, returned
             // in descCount.
-            UInt32 result = Win32BLE.BluetoothGATTGetDescriptors(serviceHandle, CharPtr, 0, hDesc, ref descCount, dwFlags);
+            UInt32 result = Win32BLE.BluetoothGATTGetDescriptors(serviceHandle, CharPtr, 0, IntPtr.Zero, ref descCount, dwFlags);
             if (descCount > 0)
             {
                 Win32BLE.BthLeGattDescriptor[] Descriptors = new Win32BLE.BthLeGattDescriptor[descCount];

@@ -99,8 +99,7 @@ namespace FENLAFEN.Win32
         public bool Open()
         {
 
-            IntPtr handle = IntPtr.Zero;
-            handle = Win32Device.CreateFile(
+            IntPtr handle = Win32Device.CreateFile(
                     _deviceInformation.DevicePath,
                     (Win32Device.GENERIC_READ | Win32Device.GENERIC_WRITE),
                     Win32Device.FILE_SHARE_READ | Win32Device.FILE_SHARE_WRITE,
