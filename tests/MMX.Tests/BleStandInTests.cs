@@ -33,6 +33,13 @@ namespace MMX.Tests
             return service;
         }
 
+        private static GenericBLEDevice OpenGeneric(string name)
+        {
+            var device = new GenericBLEDevice(BLEDeviceInformation.FindDeviceWithService(MMXService).First(d => d.FriendlyName == name));
+            Assert.True(device.Open());
+            return device;
+        }
+
         [Fact]
         public void FindsOnlyMMXDevicesAndNamesBlankOnesByPath()
         {
@@ -112,9 +119,7 @@ namespace MMX.Tests
         [Fact]
         public void GenericCharacteristicsWriteReadAndStopNotifying()
         {
-            var info = BLEDeviceInformation.FindDeviceWithService(MMXService).First(d => d.FriendlyName == "Reader B");
-            var device = new GenericBLEDevice(info);
-            Assert.True(device.Open());
+            var device = OpenGeneric("Reader B");
             try
             {
                 var write = device[MMXService][WriteChar];
@@ -140,9 +145,7 @@ namespace MMX.Tests
         [Fact]
         public void SubscribingAgainDeliversEachValueOnce()
         {
-            var info = BLEDeviceInformation.FindDeviceWithService(MMXService).First(d => d.FriendlyName == "Reader A");
-            var device = new GenericBLEDevice(info);
-            Assert.True(device.Open());
+            var device = OpenGeneric("Reader A");
             try
             {
                 var notified = new List<byte[]>();
